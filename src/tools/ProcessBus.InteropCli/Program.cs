@@ -6,6 +6,8 @@ using ProcessBus.Core.Services.Scl;
 internal class Program
 {
     // ── Entry point ───────────────────────────────────────────────
+    private static int Main(string[] args) => Run(args);
+
     private static int Run(string[] args)
     {
         if (args.Length == 0 || args.Contains("--help", StringComparer.OrdinalIgnoreCase))
