@@ -27,7 +27,7 @@ public sealed class PcapInteropInspector
         {
             report.FramesRead++;
             var f = new byte[read < 16 ? 0 : BitConverter.ToUInt32(record, 8)];
-            bool whole = read == 16 && stream.ReadAtLeast(f, f.Length, false) == f.Length && f.Length >= 18,
+            bool whole = stream.ReadAtLeast(f, f.Length, false) == f.Length && f.Length >= 18,
                 tagged = whole && U16(f, 12) == 0x8100;
             int offset = tagged ? 18 : 14, type = whole ? U16(f, offset - 2) : 0;
             int? vlanId = tagged ? U16(f, 14) & 0xFFF : null, priority = tagged ? f[14] >> 5 : null;
