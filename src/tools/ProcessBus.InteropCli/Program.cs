@@ -42,7 +42,6 @@ internal class Program
 
         try
         {
-            // [1] Load SCL (optional)
             IReadOnlyList<SclSvStreamModel> expectations = [];
             var sclPath = Option(args, "--scl");
             if (sclPath is not null)
@@ -53,7 +52,6 @@ internal class Program
                     $"SCL expectations: {expectations.Count} SV control blocks");
             }
 
-            // [2] Parse PCAP
             using var stream = File.OpenRead(pcap);
             var process = System.Diagnostics.Process
                 .GetCurrentProcess();
@@ -85,7 +83,6 @@ internal class Program
                 $"SV identities: {report.SvStreams.Count} | " +
                 $"capacity-rejected ASDUs: {report.CapacityRejectedAsdus}");
 
-            // [3] Print observed identities
             foreach (SvWireEvidence sv in report.SvStreams)
             {
                 var mirrorSuffix =
@@ -101,7 +98,6 @@ internal class Program
                     $"discontinuities={sv.NonUnitCounterSteps}");
             }
 
-            // [4] Comparison vs SCL
             foreach (
                 SclInteropComparison c
                 in report.Comparisons)
@@ -111,17 +107,14 @@ internal class Program
                     $"{c.Explanation}");
             }
 
-            // [5] PTP summary
             Console.WriteLine(
                 $"PTP: {report.PtpSources} source(s), " +
                 $"matched two-step={report.MatchedTwoStep}, " +
                 $"unmatched Follow_Up={report.UnmatchedFollowUp}");
 
-            // [6] Disclosure statement
             Console.WriteLine(
                 "LIMITATION: " + report.EvidenceLimitations);
 
-            // [7] JSON output (optional)
             var jsonOut = Option(args, "--json");
             if (jsonOut is not null)
             {
@@ -132,7 +125,6 @@ internal class Program
                     "Local report saved. Inspect before sharing; may contain MAC/IED identities.");
             }
 
-            // [8] Exit code
             return report.FramesRead == 0 ||
                    report.RejectedOrUnsupportedFrames == report.FramesRead
                 ? 2 : report.Comparisons.Any(x =>
