@@ -85,11 +85,11 @@ internal class Program
 
             foreach (SvWireEvidence sv in report.SvStreams)
             {
-                var mirrorSuffix =
+                var label =
                     sv.IsArstackDiagnosticMirror
                     ? "DIAGNOSTIC MIRROR" : "OBSERVED SV";
                 Console.WriteLine(
-                    $"  [{mirrorSuffix}] {sv.SvId} " +
+                    $"  [{label}] {sv.SvId} " +
                     $"APPID=0x{sv.AppId:X4} " +
                     $"MAC={sv.DestinationMac} " +
                     $"VLAN={sv.VlanId?.ToString() ?? "untagged"} " +
