@@ -55,7 +55,7 @@ public sealed class PcapInteropInspector
                 var mac = BitConverter.ToString(f, 0, 6);
                 foreach (var (svId, count) in asdus)
                 {
-                    var identity = (svId, U16(f, offset), mac, vlanId);
+                    var identity = (svId, AppId: U16(f, offset), mac, vlanId);
                     if (!identities.TryGetValue(identity, out var sv) && identities.Count == MaxIdentities)
                     {
                         report.CapacityRejectedAsdus++;
@@ -63,7 +63,7 @@ public sealed class PcapInteropInspector
                     }
                     if (sv is null)
                     {
-                        report.SvStreams.Add(identities[identity] = sv = new(svId, identity.Item2, mac, vlanId, priority));
+                        report.SvStreams.Add(identities[identity] = sv = new(svId, identity.AppId, mac, vlanId, priority));
                     }
                     else if (count != sv.LastSampleCount + 1 && count != 0)
                     {
@@ -121,11 +121,11 @@ public sealed class PcapInteropInspector
         {
             if (asdu.Tag != 0x30 || Fields(f, asdu.Start, asdu.End) is not { } fields ||
                 fields.FirstOrDefault(x => x.Tag == 0x80) is not (0x80, var idStart, var idEnd) ||
-                fields.FirstOrDefault(x => x.Tag == 0x82 && x.End - x.Start == 2) is not (0x82, var count, _))
+                fields.FirstOrDefault(x => x.Tag == 0x82 && x.End - x.Start == 2) is not (0x82, var countStart, _))
             {
                 return null;
             }
-            asdus.Add((Encoding.UTF8.GetString(f, idStart, idEnd - idStart), U16(f, count)));
+            asdus.Add((Encoding.UTF8.GetString(f, idStart, idEnd - idStart), U16(f, countStart)));
         }
         return asdus;
     }
