@@ -11,7 +11,7 @@ public sealed class PcapInteropInspector
         Stream stream, IReadOnlyList<SclSvStreamModel> expectations, int maxFrames)
     {
         var header = new byte[24];
-        if (stream.ReadAtLeast(header, 24, false) < 24 ||
+        if (stream.ReadAtLeast(header, header.Length, false) < header.Length ||
             BitConverter.ToUInt32(header) is not (0xA1B2C3D4 or 0xA1B23C4D) ||
             BitConverter.ToUInt32(header, 20) != 1)
         {
@@ -23,10 +23,10 @@ public sealed class PcapInteropInspector
         var twoStepSyncs = new HashSet<string>();
         var record = new byte[16];
         for (int read; report.FramesRead < maxFrames &&
-             (read = stream.ReadAtLeast(record, 16, false)) > 0;)
+             (read = stream.ReadAtLeast(record, record.Length, false)) > 0;)
         {
             report.FramesRead++;
-            var f = new byte[read < 16 ? 0 : BitConverter.ToUInt32(record, 8)];
+            var f = new byte[read < record.Length ? 0 : BitConverter.ToUInt32(record, 8)];
             bool whole = stream.ReadAtLeast(f, f.Length, false) == f.Length && f.Length >= 18,
                 tagged = whole && U16(f, 12) == 0x8100;
             int offset = tagged ? 18 : 14, type = whole ? U16(f, offset - 2) : 0;
