@@ -53,9 +53,10 @@ public sealed class PcapInteropInspector
             {
                 report.SvFrames++;
                 var mac = BitConverter.ToString(f, 0, 6);
+                var appId = U16(f, offset);
                 foreach (var (svId, count) in asdus)
                 {
-                    var identity = (svId, AppId: U16(f, offset), mac, vlanId);
+                    var identity = (svId, appId, mac, vlanId);
                     if (!identities.TryGetValue(identity, out var sv) && identities.Count == MaxIdentities)
                     {
                         report.CapacityRejectedAsdus++;
@@ -63,7 +64,7 @@ public sealed class PcapInteropInspector
                     }
                     if (sv is null)
                     {
-                        report.SvStreams.Add(identities[identity] = sv = new(svId, identity.AppId, mac, vlanId, priority));
+                        report.SvStreams.Add(identities[identity] = sv = new(svId, appId, mac, vlanId, priority));
                     }
                     else if (count != sv.LastSampleCount + 1 && count != 0)
                     {
